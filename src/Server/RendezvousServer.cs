@@ -379,7 +379,8 @@ public sealed class RendezvousServer : IAsyncDisposable
             KeepAliveTimeoutSeconds = _settings.HostTimeoutSeconds,
         }, ct).ConfigureAwait(false);
         PersistHost(entry, online: true);
-        AppendEvent("host_registered", entry);
+        AppendEvent("host_registered", new { id, hostName = entry.HostName, publicAddress, lanAddress, directPort,
+            relayAddress, remoteAddress = peer.RemoteAddress });
 
         try
         {
