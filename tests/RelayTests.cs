@@ -38,6 +38,10 @@ public class RelayTests
         Assert.Equal(first, await RelayThumbprintAsync());
     }
 
+    [Fact]
+    public Task StartsAgainAfterAFailedStart() =>
+        AssertStartsAgainAfterFailedStartAsync(port => new RelayServer("127.0.0.1", port, _ => { }), relay => relay.StartAsync(), relay => relay.Port);
+
     private static async Task AssertPassesAsync(TestClient from, TestClient to, byte[] bytes)
     {
         await from.Tls.WriteAsync(bytes);

@@ -89,6 +89,12 @@ public class RendezvousTests
         Assert.Equal(viewerUdpPort, punch.GetProperty("ViewerUdpPort").GetInt32());
     }
 
+    [Fact]
+    public Task StartsAgainAfterAFailedStart() =>
+        AssertStartsAgainAfterFailedStartAsync(
+            port => new RendezvousServer("127.0.0.1", port, new ServerSettings { RelayAddress = "127.0.0.1:1" }, _ => { }),
+            rendezvous => rendezvous.StartAsync(), rendezvous => rendezvous.Port);
+
     private static async Task<string> ProbeAsync(UdpClient client, int port, string probe)
     {
         await client.SendAsync(Encoding.ASCII.GetBytes(probe), new IPEndPoint(IPAddress.Loopback, port));

@@ -22,10 +22,11 @@ public class SettingsAndFirewallTests
         Assert.Equal(90, loaded.HostTimeoutSeconds);
         Assert.False(loaded.OpenFirewall);
 
-        // A file that does not parse is replaced by the defaults.
-        File.WriteAllText(ServerPaths.SettingsFile, "{ not json");
+        // A file with a syntax error loads the defaults and keeps the user's values for the next start.
+        const string typo = """{ "RelayPort": 9100, "OpenFirewall": false, }""";
+        File.WriteAllText(ServerPaths.SettingsFile, typo);
         Assert.True(ServerSettings.Load().OpenFirewall);
-        Assert.True(JsonNode.Parse(File.ReadAllText(ServerPaths.SettingsFile))!["OpenFirewall"]!.GetValue<bool>());
+        Assert.Equal(typo, File.ReadAllText(ServerPaths.SettingsFile));
     }
 
     [Fact]

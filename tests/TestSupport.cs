@@ -31,6 +31,23 @@ internal static class TestData
 
     public static JsonNode HostFile(string id) => JsonNode.Parse(File.ReadAllText(ServerPaths.HostFile(id)))!;
 
+    /// <summary>
+    /// A server's start on a port that another listener holds fails; the same server started again
+    /// once the port is free must listen on it.
+    /// </summary>
+    public static async Task AssertStartsAgainAfterFailedStartAsync<T>(Func<int, T> create, Func<T, Task> start, Func<T, int> port)
+        where T : IAsyncDisposable
+    {
+        var busy = new TcpListener(IPAddress.Loopback, 0);
+        busy.Start();
+        int busyPort = ((IPEndPoint)busy.LocalEndpoint).Port;
+        await using var server = create(busyPort);
+        await Assert.ThrowsAsync<SocketException>(() => start(server));
+        busy.Stop();
+        await start(server);
+        Assert.Equal(busyPort, port(server));
+    }
+
     public static async Task WaitUntilAsync(Func<bool> condition)
     {
         for (int i = 0; i < 200 && !condition(); i++)

@@ -35,13 +35,22 @@ public sealed class RelayServer : IAsyncDisposable
     {
         if (Interlocked.Exchange(ref _running, 1) == 1) return Task.CompletedTask;
 
-        _certificate = ServerCertificate.LoadOrCreate(ServerPaths.RelayCertificateFile, "WeldaTec");
-        var address = _bindAddress is "0.0.0.0" or "*"
-            ? IPAddress.Any
-            : IPAddress.Parse(_bindAddress);
+        try
+        {
+            _certificate = ServerCertificate.LoadOrCreate(ServerPaths.RelayCertificateFile, "WeldaTec");
+            var address = _bindAddress is "0.0.0.0" or "*"
+                ? IPAddress.Any
+                : IPAddress.Parse(_bindAddress);
 
-        _listener = new TcpListener(address, _port);
-        _listener.Start();
+            _listener = new TcpListener(address, _port);
+            _listener.Start();
+        }
+        catch
+        {
+            // Nothing listens after a failed start (a port in use, say), so the next start must run.
+            Volatile.Write(ref _running, 0);
+            throw;
+        }
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _cts = new CancellationTokenSource();
         _acceptLoop = Task.Run(() => AcceptLoopAsync(_cts.Token));
@@ -113,6 +122,11 @@ public sealed class RelayServer : IAsyncDisposable
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
+            // A stop during the handshake or the Hello still closes the connection.
+            if (peer is not null)
+                await peer.DisposeAsync().ConfigureAwait(false);
+            else
+                client.Dispose();
         }
         catch (Exception ex)
         {
@@ -140,15 +154,18 @@ public sealed class RelayServer : IAsyncDisposable
         _hosts[id] = host;
         Report($"Relay: host {id} registered from {peer.RemoteAddress}. Online hosts: {_hosts.Count}.");
 
+        var taken = false;
         try
         {
             while (!ct.IsCancellationRequested)
             {
                 await Task.Delay(TimeSpan.FromSeconds(2), ct).ConfigureAwait(false);
-                if (!_hosts.TryGetValue(id, out var current) || !ReferenceEquals(current, host)) break;
+                // A viewer or a re-registration that took the host out of the table owns its socket
+                // now, even before the viewer has marked it paired.
+                if (!_hosts.TryGetValue(id, out var current) || !ReferenceEquals(current, host)) { taken = true; break; }
                 if (!peer.IsAlive)
                 {
-                    _hosts.TryRemove(id, out _);
+                    _hosts.TryRemove(KeyValuePair.Create(id, host));
                     Report($"Relay: host {id} disconnected.");
                     break;
                 }
@@ -160,8 +177,8 @@ public sealed class RelayServer : IAsyncDisposable
         finally
         {
             if (_hosts.TryGetValue(id, out var current) && ReferenceEquals(current, host))
-                _hosts.TryRemove(id, out _);
-            if (Volatile.Read(ref host.Paired) == 0)
+                _hosts.TryRemove(KeyValuePair.Create(id, host));
+            if (!taken && Volatile.Read(ref host.Paired) == 0)
                 await peer.DisposeAsync().ConfigureAwait(false);
         }
     }

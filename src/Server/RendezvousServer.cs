@@ -80,14 +80,24 @@ public sealed class RendezvousServer : IAsyncDisposable
             return Task.CompletedTask;
         }
 
-        _certificate = ServerCertificate.LoadOrCreate(ServerPaths.RendezvousCertificateFile, "Ozeki Desk Rendezvous");
-        MarkPersistedHostsOffline();
+        IPAddress address;
+        try
+        {
+            _certificate = ServerCertificate.LoadOrCreate(ServerPaths.RendezvousCertificateFile, "Ozeki Desk Rendezvous");
+            MarkPersistedHostsOffline();
 
-        IPAddress address = _bindAddress is "0.0.0.0" or "*"
-            ? IPAddress.Any
-            : IPAddress.Parse(_bindAddress);
-        _listener = new TcpListener(address, _port);
-        _listener.Start();
+            address = _bindAddress is "0.0.0.0" or "*"
+                ? IPAddress.Any
+                : IPAddress.Parse(_bindAddress);
+            _listener = new TcpListener(address, _port);
+            _listener.Start();
+        }
+        catch
+        {
+            // Nothing listens after a failed start (a port in use, say), so the next start must run.
+            Volatile.Write(ref _running, 0);
+            throw;
+        }
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _cts = new CancellationTokenSource();
         _acceptLoop = Task.Run(() => AcceptLoopAsync(_cts.Token));
@@ -285,6 +295,15 @@ public sealed class RendezvousServer : IAsyncDisposable
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
+            // A stop during the handshake or the Hello still closes the connection.
+            if (peer is not null)
+            {
+                await peer.DisposeAsync().ConfigureAwait(false);
+            }
+            else
+            {
+                client.Dispose();
+            }
         }
         catch (Exception ex)
         {
@@ -428,7 +447,7 @@ public sealed class RendezvousServer : IAsyncDisposable
                 return;
             }
 
-            _hosts.TryRemove(id, out _);
+            _hosts.TryRemove(KeyValuePair.Create(id, entry));
             PersistHost(entry, online: false);
             AppendEvent("host_offline", new { id, reason = "disconnected", entry.LastSeen });
             Report($"Rendezvous: host {id} offline. Online hosts: {_hosts.Count}.");
@@ -445,7 +464,7 @@ public sealed class RendezvousServer : IAsyncDisposable
                 return;
             }
 
-            _hosts.TryRemove(id, out _);
+            _hosts.TryRemove(KeyValuePair.Create(id, entry));
             PersistHost(entry, online: false);
             AppendEvent("host_offline", new { id, reason = ex.Message, entry.LastSeen });
         }
@@ -647,8 +666,11 @@ public sealed class RendezvousServer : IAsyncDisposable
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             foreach (var pair in _hosts)
             {
-                if (now - pair.Value.LastSeen > _settings.HostTimeoutSeconds && _hosts.TryRemove(pair.Key, out var expired))
+                // Removed only while the key still holds this entry, so a host that re-registered
+                // meanwhile keeps its fresh entry and connection.
+                if (now - pair.Value.LastSeen > _settings.HostTimeoutSeconds && _hosts.TryRemove(pair))
                 {
+                    HostEntry expired = pair.Value;
                     Report($"Rendezvous: host {expired.Id} expired after {now - expired.LastSeen}s without keepalive.");
                     PersistHost(expired, online: false);
                     AppendEvent("host_offline", new { id = expired.Id, reason = "keepalive timeout", expired.LastSeen });
@@ -767,11 +789,18 @@ public sealed class RendezvousServer : IAsyncDisposable
         {
             foreach (string file in System.IO.Directory.EnumerateFiles(ServerPaths.RendezvousHostsDirectory, "*.json"))
             {
-                var node = System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(file));
-                if (node is not null)
+                // A corrupt or half-written file is skipped, so the hosts after it are still marked offline.
+                try
                 {
-                    node["online"] = false;
-                    System.IO.File.WriteAllText(file, node.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+                    var node = System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(file));
+                    if (node is not null)
+                    {
+                        node["online"] = false;
+                        System.IO.File.WriteAllText(file, node.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+                    }
+                }
+                catch
+                {
                 }
             }
         }

@@ -9,18 +9,20 @@ public sealed class ServerSettings {
     private static readonly JsonSerializerOptions JsonOptionsIndented = new() { WriteIndented = true };
 
     /// <summary>
-    /// Any read or parse failure falls back to defaults and overwrites the settings file with them.
+    /// Any read or parse failure falls back to defaults; only a missing settings file is written with them.
     /// </summary>
     public static ServerSettings Load() {
+        bool exists = File.Exists(ServerPaths.SettingsFile);
         try {
-            if (File.Exists(ServerPaths.SettingsFile)) {
+            if (exists) {
                 ServerSettings? parsed = JsonSerializer.Deserialize<ServerSettings>(File.ReadAllText(ServerPaths.SettingsFile), JsonOptions);
                 if (parsed != null) return parsed.Normalize();
             }
         } catch { }
         ServerSettings settings = new();
-        // Writing the defaults back gives a fresh install an editable file.
-        settings.Normalize().Save();
+        // Writing the defaults back gives a fresh install an editable file; a file that is there but
+        // does not read or parse (a typo, a lock) keeps the user's values for the next start.
+        if (!exists) settings.Normalize().Save();
         return settings;
     }
 
