@@ -94,7 +94,7 @@ public sealed class RelayServer : IAsyncDisposable
             {
                 helloCts.CancelAfter(TimeSpan.FromSeconds(15));
                 var first = await peer.ReadAsync(helloCts.Token).ConfigureAwait(false);
-                if (first is null || first.Type != 1)
+                if (first is null || first.Type != FrameProtocol.MsgHello)
                 {
                     Report($"Relay: expected Hello from {peer.RemoteAddress}, got {first?.Type.ToString() ?? "nothing"}.");
                     await peer.DisposeAsync().ConfigureAwait(false);
@@ -104,7 +104,7 @@ public sealed class RelayServer : IAsyncDisposable
                 var hello = FrameProtocol.Parse<HelloMessage>(first.Payload);
                 if (hello is null)
                 {
-                    await peer.WriteJsonAsync(18, new ErrorMessage { Message = "Invalid Hello message." }, ct).ConfigureAwait(false);
+                    await peer.WriteJsonAsync(FrameProtocol.MsgError, new ErrorMessage { Message = "Invalid Hello message." }, ct).ConfigureAwait(false);
                     await peer.DisposeAsync().ConfigureAwait(false);
                     return;
                 }
@@ -143,7 +143,7 @@ public sealed class RelayServer : IAsyncDisposable
         var id = (hello.Id ?? string.Empty).Trim();
         if (!IsValidId(id))
         {
-            await peer.WriteJsonAsync(18, new ErrorMessage { Message = "Host id is required." }, ct).ConfigureAwait(false);
+            await peer.WriteJsonAsync(FrameProtocol.MsgError, new ErrorMessage { Message = "Host id is required." }, ct).ConfigureAwait(false);
             await peer.DisposeAsync().ConfigureAwait(false);
             return;
         }
@@ -188,14 +188,14 @@ public sealed class RelayServer : IAsyncDisposable
         var targetId = (hello.TargetId ?? string.Empty).Trim();
         if (!IsValidId(targetId))
         {
-            await viewer.WriteJsonAsync(18, new ErrorMessage { Message = "Viewer must provide a target id." }, ct).ConfigureAwait(false);
+            await viewer.WriteJsonAsync(FrameProtocol.MsgError, new ErrorMessage { Message = "Viewer must provide a target id." }, ct).ConfigureAwait(false);
             await viewer.DisposeAsync().ConfigureAwait(false);
             return;
         }
 
         if (!_hosts.TryRemove(targetId, out var host))
         {
-            await viewer.WriteJsonAsync(18, new ErrorMessage { Message = $"Host {targetId} is offline." }, ct).ConfigureAwait(false);
+            await viewer.WriteJsonAsync(FrameProtocol.MsgError, new ErrorMessage { Message = $"Host {targetId} is offline." }, ct).ConfigureAwait(false);
             await viewer.DisposeAsync().ConfigureAwait(false);
             Report("Relay: viewer for " + targetId + " requested, but host is offline.");
             return;
@@ -214,8 +214,8 @@ public sealed class RelayServer : IAsyncDisposable
                 Platform = "C#",
                 Web = hello.Web
             };
-            await host.Peer.WriteJsonAsync(1, control, ct).ConfigureAwait(false);
-            await viewer.WriteJsonAsync(1, control, ct).ConfigureAwait(false);
+            await host.Peer.WriteJsonAsync(FrameProtocol.MsgHello, control, ct).ConfigureAwait(false);
+            await viewer.WriteJsonAsync(FrameProtocol.MsgHello, control, ct).ConfigureAwait(false);
             await BridgeAsync(host.Peer, viewer, ct).ConfigureAwait(false);
         }
         finally
