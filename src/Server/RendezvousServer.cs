@@ -25,13 +25,13 @@ namespace WeldaTec.App.Server;
 /// </summary>
 public sealed class RendezvousServer : IAsyncDisposable
 {
-    private const int TypeHello = 1;
-    private const int TypeDisconnect = 14;
-    private const int TypeKeepalive = 15;
-    private const int TypeKeepaliveAck = 16;
-    private const int TypeError = 18;
-    private const int TypeHelloAck = 21;
-    private const int TypePunchRequest = 22;
+    private const int TypeHello = FrameProtocol.MsgHello;
+    private const int TypeDisconnect = FrameProtocol.MsgDisconnect;
+    private const int TypeKeepalive = FrameProtocol.MsgPing;
+    private const int TypeKeepaliveAck = FrameProtocol.MsgPong;
+    private const int TypeError = FrameProtocol.MsgError;
+    private const int TypeHelloAck = FrameProtocol.MsgRendezvousResponse;
+    private const int TypePunchRequest = FrameProtocol.MsgPunchRequest;
     private const int RoleHost = 0;
     private const string StrategyRelay = "relay";
     private const string StrategyDirect = "direct";
@@ -526,7 +526,7 @@ public sealed class RendezvousServer : IAsyncDisposable
                 UdpAddress = string.Empty,
                 UdpPort = 0,
                 SessionId = string.Empty,
-                Strategy = "relay",
+                Strategy = StrategyRelay,
                 KeepAliveTimeoutSeconds = _settings.HostTimeoutSeconds,
             }, ct).ConfigureAwait(false);
             Report($"Rendezvous: host {targetId} is offline; relay fallback {(relayAddress == "" ? "(none)" : relayAddress)} returned.");
