@@ -125,7 +125,7 @@ public sealed class RendezvousServer : IAsyncDisposable
 
     /// <summary>
     /// Reflector loop for UDP probes. Host and viewer registrations arrive on this
-    /// one socket, told apart by the tag in their probe; each probe is answered
+    /// one socket, told apart by the kind in their probe; each probe is answered
     /// with the address it was observed from.
     /// </summary>
     private async Task UdpLoopAsync(CancellationToken ct)
@@ -168,19 +168,19 @@ public sealed class RendezvousServer : IAsyncDisposable
 
             var sender = (IPEndPoint)result.RemoteEndPoint;
             string text = System.Text.Encoding.ASCII.GetString(buffer, 0, result.ReceivedBytes);
-            if (!UdpProbeProtocol.TryParseProbe(text, out var tag, out var id))
+            if (!UdpProbeProtocol.TryParseProbe(text, out var kind, out var key))
             {
                 continue;
             }
 
             var endpoint = new UdpEndpoint { EndPoint = sender, SeenAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
-            if (tag == "host")
+            if (kind == "host")
             {
-                _udpHosts[id] = endpoint;
+                _udpHosts[key] = endpoint;
             }
             else
             {
-                _udpViewers[id] = endpoint;
+                _udpViewers[key] = endpoint;
             }
 
             // Echo the observed address back to the sender.
@@ -406,22 +406,22 @@ public sealed class RendezvousServer : IAsyncDisposable
             bool disconnectRequested = false;
             while (!ct.IsCancellationRequested && !disconnectRequested)
             {
-                FrameProtocol.Frame? pingFrame = await peer.ReadAsync(ct).ConfigureAwait(false);
-                if (pingFrame is null)
+                FrameProtocol.Frame? frame = await peer.ReadAsync(ct).ConfigureAwait(false);
+                if (frame is null)
                 {
                     Report($"Rendezvous: host {id} disconnected.");
                     break;
                 }
 
-                Report($"Message from host {id}: type {pingFrame.Type} ({pingFrame.Payload.Length} bytes).");
+                Report($"Message from host {id}: type {frame.Type} ({frame.Payload.Length} bytes).");
                 entry.LastSeen = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                switch (pingFrame.Type)
+                switch (frame.Type)
                 {
                     case TypeKeepalive:
-                        await peer.WriteFrameAsync(TypeKeepaliveAck, pingFrame.Payload, ct).ConfigureAwait(false);
+                        await peer.WriteFrameAsync(TypeKeepaliveAck, frame.Payload, ct).ConfigureAwait(false);
                         break;
                     case TypeHello:
-                        HelloMessage? update = FrameProtocol.Parse<HelloMessage>(pingFrame.Payload);
+                        HelloMessage? update = FrameProtocol.Parse<HelloMessage>(frame.Payload);
                         if (update is null)
                         {
                             break;
@@ -435,7 +435,7 @@ public sealed class RendezvousServer : IAsyncDisposable
                     case TypeKeepaliveAck:
                         break;
                     default:
-                        Report($"Rendezvous: ignoring message type {pingFrame.Type} from host {id}.");
+                        Report($"Rendezvous: ignoring message type {frame.Type} from host {id}.");
                         break;
                 }
             }
