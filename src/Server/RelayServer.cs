@@ -176,8 +176,8 @@ public sealed class RelayServer : IAsyncDisposable
         }
         finally
         {
-            if (_hosts.TryGetValue(id, out var current) && ReferenceEquals(current, host))
-                _hosts.TryRemove(KeyValuePair.Create(id, host));
+            // Removes the entry only while it is still this host's.
+            _hosts.TryRemove(KeyValuePair.Create(id, host));
             if (!taken && Volatile.Read(ref host.Paired) == 0)
                 await peer.DisposeAsync().ConfigureAwait(false);
         }
